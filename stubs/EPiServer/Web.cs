@@ -1,0 +1,108 @@
+/*
+ * Stand-in for the CMS host (its packages are not served here). AddCms registers the in-memory
+ * repositories, runs ConfigureContainer of every [InitializableModule] in the loaded assemblies,
+ * registers the [MenuProvider] classes and a plain cookie sign-in. MapCms maps that sign-in
+ * (GET /stand-in/sign-in?user=..&roles=a,b and /stand-in/sign-out) and a plain admin menu page
+ * (GET /episerver/cms/admin-menu). Not a real identity system or CMS user interface.
+ */
+using System.Net;
+using System.Reflection;
+using System.Security.Claims;
+using EPiServer.Core;
+using EPiServer.DataAbstraction;
+using EPiServer.Framework;
+using EPiServer.Framework.Initialization;
+using EPiServer.ServiceLocation;
+using EPiServer.Shell.Navigation;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace EPiServer.Web;
+
+public sealed class InitializationModule : IInitializableModule
+{
+    public void Initialize(InitializationEngine context) { }
+
+    public void Uninitialize(InitializationEngine context) { }
+}
+
+public static class CmsHostExtensions
+{
+    public static WebApplicationBuilder AddCms(this WebApplicationBuilder builder)
+    {
+        var services = builder.Services;
+        services.AddSingleton<InMemoryContentRepository>();
+        services.AddSingleton<IContentRepository>(provider => provider.GetRequiredService<InMemoryContentRepository>());
+        services.AddSingleton<IContentVersionRepository>(provider => provider.GetRequiredService<InMemoryContentRepository>());
+        services.AddSingleton<InMemoryContentTypeRepository>();
+        services.AddSingleton<IContentTypeRepository>(provider => provider.GetRequiredService<InMemoryContentTypeRepository>());
+        services.AddSingleton<InMemoryLanguageBranchRepository>();
+        services.AddSingleton<ILanguageBranchRepository>(provider => provider.GetRequiredService<InMemoryLanguageBranchRepository>());
+        services.AddSingleton<ProjectRepository>();
+
+        var application = Assembly.Load(builder.Environment.ApplicationName);
+        foreach (var reference in application.GetReferencedAssemblies())
+        {
+            Assembly.Load(reference);
+        }
+
+        var types = AppDomain.CurrentDomain.GetAssemblies()
+            .Where(assembly => !assembly.IsDynamic)
+            .SelectMany(assembly => assembly.GetTypes())
+            .Where(type => type is { IsClass: true, IsAbstract: false })
+            .ToList();
+        foreach (var type in types.Where(type => type.IsDefined(typeof(InitializableModuleAttribute)) && typeof(IConfigurableModule).IsAssignableFrom(type)))
+        {
+            ((IConfigurableModule)Activator.CreateInstance(type)!).ConfigureContainer(new ServiceConfigurationContext(services));
+        }
+
+        foreach (var type in types.Where(type => type.IsDefined(typeof(MenuProviderAttribute)) && typeof(IMenuProvider).IsAssignableFrom(type)))
+        {
+            services.AddSingleton(typeof(IMenuProvider), type);
+        }
+
+        services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>
+        {
+            options.Events.OnRedirectToLogin = context => Refuse(context.Response, StatusCodes.Status401Unauthorized);
+            options.Events.OnRedirectToAccessDenied = context => Refuse(context.Response, StatusCodes.Status403Forbidden);
+        });
+        services.AddAuthorization();
+        return builder;
+    }
+
+    public static IEndpointRouteBuilder MapCms(this IEndpointRouteBuilder endpoints)
+    {
+        endpoints.MapGet("/stand-in/sign-in", async (HttpContext context, string user, string? roles) =>
+        {
+            var claims = new List<Claim> { new(ClaimTypes.Name, user) };
+            claims.AddRange((roles ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+                .Select(role => new Claim(ClaimTypes.Role, role)));
+            await context.SignInAsync(new ClaimsPrincipal(new ClaimsIdentity(claims, CookieAuthenticationDefaults.AuthenticationScheme)));
+            return Results.Text($"Signed in as {user} ({roles}).");
+        });
+        endpoints.MapGet("/stand-in/sign-out", async (HttpContext context) =>
+        {
+            await context.SignOutAsync();
+            return Results.Text("Signed out.");
+        });
+        endpoints.MapGet("/episerver/cms/admin-menu", (HttpContext context, IEnumerable<IMenuProvider> providers) =>
+        {
+            var items = providers.SelectMany(provider => provider.GetMenuItems())
+                .Where(item => item.IsAvailable(context))
+                .OrderBy(item => item.SortIndex)
+                .Select(item => $"<li><a href=\"{WebUtility.HtmlEncode(item.Url)}\">{WebUtility.HtmlEncode(item.Text)}</a> ({WebUtility.HtmlEncode(item.Path)})</li>");
+            return Results.Content($"<!DOCTYPE html><html><body><h1>Admin menu</h1><ul>{string.Concat(items)}</ul></body></html>", "text/html");
+        });
+        return endpoints;
+    }
+
+    private static Task Refuse(HttpResponse response, int statusCode)
+    {
+        response.StatusCode = statusCode;
+        return Task.CompletedTask;
+    }
+}
