@@ -688,7 +688,7 @@ public class LanguageVersionCreationService : ILanguageVersionCreationService
     /// Calls the content's parameterless CreateWritableClone through reflection. It throws when the
     /// method is missing or its result is not IContent; ProcessNode catches that as a Failed item.
     /// </summary>
-    private static IContent CreateWritableContentClone(IContent content)
+    internal static IContent CreateWritableContentClone(IContent content)
     {
         var method = content.GetType().GetMethod("CreateWritableClone", Type.EmptyTypes)
             ?? throw new InvalidOperationException($"Content type '{content.GetType().FullName}' does not support writable cloning.");
