@@ -1,7 +1,8 @@
 /*
  * Stand-in for the CMS host (its packages are not served here). AddCms registers the in-memory
  * repositories, runs ConfigureContainer of every [InitializableModule] in the loaded assemblies,
- * registers the [MenuProvider] classes and a plain cookie sign-in. MapCms maps that sign-in
+ * registers the [MenuProvider] classes, adds MVC with the controllers and views of the assemblies
+ * that the protected modules name, and a plain cookie sign-in. MapCms maps that sign-in
  * (GET /stand-in/sign-in?user=..&roles=a,b and /stand-in/sign-out) and a plain admin menu page
  * (GET /episerver/cms/admin-menu). Not a real identity system or CMS user interface.
  */
@@ -13,6 +14,7 @@ using EPiServer.DataAbstraction;
 using EPiServer.Framework;
 using EPiServer.Framework.Initialization;
 using EPiServer.ServiceLocation;
+using EPiServer.Shell.Modules;
 using EPiServer.Shell.Navigation;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -20,6 +22,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Options;
 
 namespace EPiServer.Web;
 
@@ -63,6 +66,20 @@ public static class CmsHostExtensions
         foreach (var type in types.Where(type => type.IsDefined(typeof(MenuProviderAttribute)) && typeof(IMenuProvider).IsAssignableFrom(type)))
         {
             services.AddSingleton(typeof(IMenuProvider), type);
+        }
+
+        // The protected-module entries name the assemblies whose controllers and views the CMS serves.
+        var modules = new ProtectedModuleOptions();
+        foreach (var configure in services.Where(service => !service.IsKeyedService).Select(service => service.ImplementationInstance).OfType<IConfigureOptions<ProtectedModuleOptions>>())
+        {
+            configure.Configure(modules);
+        }
+
+        var mvc = services.AddControllersWithViews();
+        foreach (var assemblyName in modules.Items.SelectMany(module => module.Assemblies)
+                     .Where(name => !mvc.PartManager.ApplicationParts.Any(part => part.Name == name)))
+        {
+            mvc.AddApplicationPart(Assembly.Load(assemblyName));
         }
 
         services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(options =>
