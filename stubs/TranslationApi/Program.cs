@@ -1,0 +1,4 @@
+/*
+ * Starts the stand-in for the remote translation APIs; see TranslationApiStandIn.
+ */
+TranslationApi.TranslationApiStandIn.Build(args).Run();
