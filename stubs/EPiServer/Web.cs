@@ -4,7 +4,8 @@
  * registers the [MenuProvider] classes, adds MVC with the controllers and views of the assemblies
  * that the protected modules name, and a plain cookie sign-in. MapCms maps that sign-in
  * (GET /stand-in/sign-in?user=..&roles=a,b and /stand-in/sign-out) and a plain admin menu page
- * (GET /episerver/cms/admin-menu). Not a real identity system or CMS user interface.
+ * (GET /episerver/cms/admin-menu) and a plain text view of one content item's latest version in a
+ * language (GET /episerver/cms/content/{id}?language=sv), for signed-in users. Not a real identity system or CMS user interface.
  */
 using System.Net;
 using System.Reflection;
@@ -114,7 +115,34 @@ public static class CmsHostExtensions
                 .Select(item => $"<li><a href=\"{WebUtility.HtmlEncode(item.Url)}\">{WebUtility.HtmlEncode(item.Text)}</a> ({WebUtility.HtmlEncode(item.Path)})</li>");
             return Results.Content($"<!DOCTYPE html><html><body><h1>Admin menu</h1><ul>{string.Concat(items)}</ul></body></html>", "text/html");
         });
+        endpoints.MapGet("/episerver/cms/content/{id:int}", (int id, string? language, IContentRepository repository) =>
+        {
+            var content = repository.Get<IContent>(new ContentReference(id), new LanguageSelector(language));
+            return Results.Text(string.Join('\n', Describe(content, string.Empty)));
+        }).RequireAuthorization();
         return endpoints;
+    }
+
+    private static IEnumerable<string> Describe(IContent content, string prefix)
+    {
+        yield return $"{prefix}Name: {content.Name} ({content.ContentLink})";
+        foreach (var property in content.Property)
+        {
+            var lines = property.Value switch
+            {
+                ContentArea area => area.Items.SelectMany((item, index) => item.InlineBlock is null
+                    ? [$"{prefix}{property.Name}[{index}]: {item.ContentLink}"]
+                    : Describe(item.InlineBlock, $"{prefix}{property.Name}[{index}].InlineBlock.")),
+                EPiServer.SpecializedProperties.LinkItemCollection links => links.Select((link, index) =>
+                    $"{prefix}{property.Name}[{index}]: {link.Text} | {link.Title} | {link.Href}"),
+                BlockData block => Describe(block, $"{prefix}{property.Name}."),
+                _ => [$"{prefix}{property.Name}: {property.Value}"]
+            };
+            foreach (var line in lines)
+            {
+                yield return line;
+            }
+        }
     }
 
     private static Task Refuse(HttpResponse response, int statusCode)
