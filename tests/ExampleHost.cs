@@ -2,7 +2,8 @@
  * The example site started in memory for one test, with empty stores, and the TranslationApi
  * stand-in on a free port of this machine, shared by all tests.
  */
-using System.Net.Http.Json;
+extern alias StandIn;
+
 using System.Text.RegularExpressions;
 using Cheapskate.AITranslator.Models;
 using Cheapskate.AITranslator.Services;
@@ -12,7 +13,7 @@ using EPiServer.Data.Dynamic;
 using Hangfire;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
-using TranslationApi;
+using StandIn::TranslationApi;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
