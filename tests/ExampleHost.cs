@@ -45,7 +45,7 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
 
     public static string ApiUrl => TranslationApiUrl.Value;
 
-    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+    public T Get<T>() where T : notnull => Services.CreateScope().ServiceProvider.GetRequiredService<T>();
 
     public HttpClient SignIn(string roles)
     {
