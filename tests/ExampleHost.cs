@@ -82,12 +82,13 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
             UseAiTranslation = useAiTranslation
         });
 
-    public async Task<TranslationJobStatus> WaitForJobAsync(string jobId)
+    public async Task<TranslationJobStatus> WaitForJobAsync(string jobId, params TranslationJobState[] states)
     {
+        states = states.Length > 0 ? states : [TranslationJobState.Completed, TranslationJobState.Failed];
         for (var attempt = 0; attempt < 300; attempt++)
         {
             var status = Get<ITranslationJobQueue>().GetStatus(jobId)!;
-            if (status.State is TranslationJobState.Completed or TranslationJobState.Failed)
+            if (states.Contains(status.State))
             {
                 return status;
             }
