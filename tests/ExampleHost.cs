@@ -85,9 +85,10 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
     public async Task<TranslationJobStatus> WaitForJobAsync(string jobId, params TranslationJobState[] states)
     {
         states = states.Length > 0 ? states : [TranslationJobState.Completed, TranslationJobState.Failed];
+        var queue = Get<ITranslationJobQueue>();
         for (var attempt = 0; attempt < 300; attempt++)
         {
-            var status = Get<ITranslationJobQueue>().GetStatus(jobId)!;
+            var status = queue.GetStatus(jobId)!;
             if (states.Contains(status.State))
             {
                 return status;
