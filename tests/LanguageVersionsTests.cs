@@ -87,6 +87,9 @@ public class LanguageVersionsTests
 
         Assert.Equal(HttpStatusCode.Forbidden, (await host.SignIn("WebEditors").GetAsync(dashboard)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, await Post("delete"));
+        var stats = new HttpRequestMessage(HttpMethod.Post, dashboard + "/stats") { Content = new FormUrlEncodedContent([KeyValuePair.Create("metrics[]", "failed:count")]) };
+        stats.Headers.Add("RequestVerificationToken", token);
+        Assert.Contains("\"failed:count\"", await (await admin.SendAsync(stats)).Content.ReadAsStringAsync());
         host.UseProvider("groq", ExampleHost.ApiUrl);
         Assert.Equal(HttpStatusCode.NoContent, await Post("requeue"));
         Assert.Equal(TranslationJobState.Completed, (await host.WaitForJobAsync(jobId, TranslationJobState.Completed)).State);

@@ -60,11 +60,12 @@ public static class AiTranslationDashboardExtensions
                 return true;
             }
 
-            // Any other method is denied, and POST is allowed only for requeue commands. For
-            // example, POST ".../jobs/actions/requeue/42" passes only while job 42 is Failed, and
-            // POST ".../jobs/actions/delete/42" is refused.
+            // Any other method is denied, and POST is allowed only for the pages' stats polls and
+            // requeue commands. For example, POST ".../jobs/actions/requeue/42" passes only while
+            // job 42 is Failed, and POST ".../jobs/actions/delete/42" is refused.
             return HttpMethods.IsPost(request.Method)
-                && IsFailedJobRequeueCommand(context, request.Path.Value ?? string.Empty);
+                && (string.Equals(request.Path.Value, "/stats", StringComparison.OrdinalIgnoreCase)
+                    || IsFailedJobRequeueCommand(context, request.Path.Value ?? string.Empty));
         }
 
         public static bool IsReadOnly(DashboardContext context)
