@@ -4,6 +4,8 @@
  */
 extern alias StandIn;
 
+using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using Cheapskate.AITranslator.Models;
 using Cheapskate.AITranslator.Services;
@@ -74,13 +76,9 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
         settings.Save(new AiTranslationSettingsPageModel { Enabled = true, ProviderId = providerId, ConserveApiCalls = conserveApiCalls });
     }
 
-    public Task<LanguageVersionCreationResult> CreateLanguageVersionsAsync(bool useAiTranslation, params string[] languages) =>
-        Get<ILanguageVersionCreationService>().CreateLanguageVersionsAsync(new LanguageVersionCreationRequest
-        {
-            ContentLink = new ContentReference(2),
-            TargetLanguages = [.. languages],
-            UseAiTranslation = useAiTranslation
-        });
+    public async Task<LanguageVersionCreationResult> CreateLanguageVersionsAsync(bool useAiTranslation, params string[] languages) =>
+        (await (await SignIn("WebEditors").PostAsJsonAsync("/cheapskate/ai-translator/language-versions", new { contentLink = "2", targetLanguages = languages, useAiTranslation }))
+            .Content.ReadFromJsonAsync<LanguageVersionCreationResult>(JsonSerializerOptions.Web))!;
 
     public async Task<TranslationJobStatus> WaitForJobAsync(string jobId, params TranslationJobState[] states)
     {

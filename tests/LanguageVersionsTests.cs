@@ -34,6 +34,9 @@ public class LanguageVersionsTests
         using var host = new ExampleHost();
         host.UseProvider("groq", ExampleHost.ApiUrl);
         await host.CreateLanguageVersionsAsync(false, "sv");
+        var products = (EPiServer.Core.ContentData)host.Content(4, "en");
+        products.AccessRights = new() { ["CmsAdmins"] = EPiServer.Security.AccessLevel.Edit };
+        host.Get<EPiServer.IContentRepository>().Save(products, EPiServer.DataAccess.SaveAction.Publish, EPiServer.Security.AccessLevel.NoAccess);
 
         var response = await host.SignIn("WebEditors").PostAsJsonAsync(Url, new
         {
@@ -49,11 +52,13 @@ public class LanguageVersionsTests
         Assert.Equal(LanguageCreationStatus.SkippedAlreadyExists, statuses[("Home", "sv")]);
         Assert.Equal(LanguageCreationStatus.CreatedDraft, statuses[("Home", "de")]);
         Assert.Equal(LanguageCreationStatus.CreatedDraft, statuses[("About us", "sv")]);
-        Assert.Equal(LanguageCreationStatus.CreatedDraft, statuses[("Products", "de")]);
+        Assert.Equal(LanguageCreationStatus.Failed, statuses[("Products", "de")]);
         Assert.Equal(2, result.TranslationJobIds.Count);
-        Assert.Equal("de", ((EPiServer.Core.ILocalizable)host.Content(4, "de")).Language!.Name);
-        // The five new drafts: sv of both child pages, de of the start page and both child pages.
-        Assert.Equal(5, host.Get<ProjectRepository>().ListItems(result.ProjectId!.Value).Count());
+        Assert.Equal("de", ((EPiServer.Core.ILocalizable)host.Content(3, "de")).Language!.Name);
+        Assert.Throws<EPiServer.Core.ContentNotFoundException>(() => host.Content(4, "de"));
+        // The three new drafts: sv of "About us", de of the start page and "About us"; the editor
+        // may not edit "Products".
+        Assert.Equal(3, host.Get<ProjectRepository>().ListItems(result.ProjectId!.Value).Count());
     }
 
     [Fact]

@@ -367,9 +367,8 @@ public class LanguageVersionCreationService : ILanguageVersionCreationService
                 CopyLanguageSpecificProperties(content, newVersion, contentType, copiedTranslationItems, targetCulture, useAiTranslation, tone, projectId);
 
                 // SaveAction.Save stores the version as a draft without publishing it.
-                // AccessLevel.NoAccess asks for no access level on the save, so the current user's
-                // rights are not checked here.
-                var savedContentLink = _contentRepository.Save(newVersion, EPiServer.DataAccess.SaveAction.Save, EPiServer.Security.AccessLevel.NoAccess);
+                // AccessLevel.Edit makes the save check the current user's edit rights on the node.
+                var savedContentLink = _contentRepository.Save(newVersion, EPiServer.DataAccess.SaveAction.Save, EPiServer.Security.AccessLevel.Edit);
                 if (projectId.HasValue)
                 {
                     // The saved version is reloaded from the link that Save returned, so the

@@ -1,9 +1,11 @@
 /*
  * Stand-in for the CMS (its packages are not served here): an in-memory content repository. It
  * keeps every saved version per content item and language, hands out copies, creates language
- * branches and answers which version of a language is published.
+ * branches and answers which version of a language is published. A save that asks for an access
+ * level checks the signed-in user of the current request against the content's access rights.
  */
 using System.Globalization;
+using System.Security.Claims;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 
@@ -18,10 +20,12 @@ namespace EPiServer.DataAccess
 
 namespace EPiServer.Security
 {
+    [Flags]
     public enum AccessLevel
     {
-        NoAccess,
-        Read
+        NoAccess = 0,
+        Read = 1,
+        Edit = 4
     }
 }
 
@@ -29,6 +33,7 @@ namespace EPiServer
 {
     using EPiServer.DataAccess;
     using EPiServer.Security;
+    using Microsoft.AspNetCore.Http;
 
     public interface IContentRepository
     {
@@ -47,6 +52,14 @@ namespace EPiServer
 
     public sealed class InMemoryContentRepository : IContentRepository, IContentVersionRepository
     {
+        /// <summary>The rights of content that neither it nor an ancestor sets.</summary>
+        private static readonly Dictionary<string, AccessLevel> SiteAccessRights = new()
+        {
+            ["WebEditors"] = AccessLevel.Read | AccessLevel.Edit,
+            ["CmsAdmins"] = AccessLevel.Read | AccessLevel.Edit,
+            ["Administrators"] = AccessLevel.Read | AccessLevel.Edit
+        };
+
         private readonly object _sync = new();
         private readonly List<StoredVersion> _versions = [];
         private int _lastId;
@@ -107,6 +120,11 @@ namespace EPiServer
             lock (_sync)
             {
                 var data = (ContentData)content;
+                if (access != AccessLevel.NoAccess && !HasAccess(data, access))
+                {
+                    throw new AccessDeniedException(data.ContentLink);
+                }
+
                 if (ContentReference.IsNullOrEmpty(data.ContentLink))
                 {
                     data.ContentLink = new ContentReference(++_lastId);
@@ -143,6 +161,25 @@ namespace EPiServer
                     item.Link.ID == contentLink.ID && item.Published && item.Language.Equals(language, StringComparison.OrdinalIgnoreCase));
                 return published is null ? null : new ContentVersion(published.Link, published.Language);
             }
+        }
+
+        /// <summary>
+        /// Reads the stored rights of the content (of its parent when it is new), else of the
+        /// nearest ancestor that has some, else the site's, for the user of the current request.
+        /// </summary>
+        private bool HasAccess(ContentData content, AccessLevel access)
+        {
+            var link = ContentReference.IsNullOrEmpty(content.ContentLink) ? content.ParentLink : content.ContentLink;
+            Dictionary<string, AccessLevel>? rights = null;
+            while (rights is null && !ContentReference.IsNullOrEmpty(link))
+            {
+                var stored = Current(link.ID, MasterLanguage(link.ID))?.Content;
+                rights = stored?.AccessRights;
+                link = stored?.ParentLink ?? ContentReference.EmptyReference;
+            }
+
+            var user = new HttpContextAccessor().HttpContext?.User ?? new ClaimsPrincipal();
+            return (rights ?? SiteAccessRights).Any(right => user.IsInRole(right.Key) && right.Value.HasFlag(access));
         }
 
         private string MasterLanguage(int id) =>

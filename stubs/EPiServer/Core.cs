@@ -90,6 +90,9 @@ public sealed class ContentReferenceJsonConverter : JsonConverter<ContentReferen
 public sealed class ContentNotFoundException(ContentReference contentLink)
     : Exception($"Content '{contentLink}' was not found.");
 
+public sealed class AccessDeniedException(ContentReference contentLink)
+    : Exception($"Access to content '{contentLink}' was denied.");
+
 public interface IContent
 {
     ContentReference ContentLink { get; set; }
@@ -130,6 +133,9 @@ public abstract class ContentData : IContent, ILocalizable, ICloneable
     public CultureInfo? MasterLanguage { get; set; }
 
     public PropertyDataCollection Property { get; private set; } = [];
+
+    /// <summary>Access levels by role; null takes the parent's.</summary>
+    public Dictionary<string, EPiServer.Security.AccessLevel>? AccessRights { get; set; }
 
     public virtual ContentData CreateWritableClone()
     {

@@ -39,6 +39,7 @@ public static class CmsHostExtensions
     public static WebApplicationBuilder AddCms(this WebApplicationBuilder builder)
     {
         var services = builder.Services;
+        services.AddHttpContextAccessor();
         services.AddSingleton<InMemoryContentRepository>();
         services.AddSingleton<IContentRepository>(provider => provider.GetRequiredService<InMemoryContentRepository>());
         services.AddSingleton<IContentVersionRepository>(provider => provider.GetRequiredService<InMemoryContentRepository>());
