@@ -25,6 +25,7 @@ namespace Cheapskate.AITranslator.Tests;
 public sealed class ExampleHost : WebApplicationFactory<Program>
 {
     public const string SettingsUrl = "/cheapskate/ai-translator/settings";
+    public const string LanguageVersionsUrl = "/cheapskate/ai-translator/language-versions";
 
     private static readonly Lazy<string> TranslationApiUrl = new(() =>
     {
@@ -77,7 +78,7 @@ public sealed class ExampleHost : WebApplicationFactory<Program>
     }
 
     public async Task<LanguageVersionCreationResult> CreateLanguageVersionsAsync(bool useAiTranslation, params string[] languages) =>
-        (await (await SignIn("WebEditors").PostAsJsonAsync("/cheapskate/ai-translator/language-versions", new { contentLink = "2", targetLanguages = languages, useAiTranslation }))
+        (await (await SignIn("WebEditors").PostAsJsonAsync(LanguageVersionsUrl, new { contentLink = "2", targetLanguages = languages, useAiTranslation }))
             .Content.ReadFromJsonAsync<LanguageVersionCreationResult>(JsonSerializerOptions.Web))!;
 
     public async Task<TranslationJobStatus> WaitForJobAsync(string jobId, params TranslationJobState[] states)

@@ -10,7 +10,7 @@ namespace Cheapskate.AITranslator.Tests;
 
 public class LanguageVersionsTests
 {
-    private const string Url = "/cheapskate/ai-translator/language-versions";
+    private const string Url = ExampleHost.LanguageVersionsUrl;
 
     [Fact]
     public async Task Options_list_each_language_with_whether_the_content_has_it()
