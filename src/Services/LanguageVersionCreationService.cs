@@ -103,7 +103,7 @@ public class LanguageVersionCreationService : ILanguageVersionCreationService
         // This load uses the repository's default language handling. Only the master culture and
         // the branch list matter here, and both come from the content itself.
         var content = _contentRepository.Get<IContent>(contentLink);
-        if (content is not ILocalizable localizable || IsSysRoot(content))
+        if (content is not ILocalizable || IsSysRoot(content))
         {
             throw new InvalidOperationException("Language versions can only be created for localizable content.");
         }
@@ -875,7 +875,7 @@ public class LanguageVersionCreationService : ILanguageVersionCreationService
     /// </summary>
     private void TraverseChildPages(IContent content, CultureInfo targetCulture, HashSet<Guid> visitedGuids, LanguageVersionCreationResult result, List<TranslationWorkItem> translationItems, bool includeLinkedContents, bool includeChildPages, bool includeLinkedCatalogContents, bool useAiTranslation, TranslationTone tone, int? projectId)
     {
-        if (content is not PageData parent)
+        if (content is not PageData)
         {
             return;
         }
