@@ -39,7 +39,7 @@ public sealed class AiTranslationApiKeyProtector
     {
         string? encodedKey = configuration[ConfigurationKey];
         if (string.IsNullOrWhiteSpace(encodedKey))
-            throw new InvalidOperationException("The required configuration value 'CheapskateAiTranslator:EncryptionKey' is missing. Supply a Base64-encoded 32-byte encryption key through protected runtime configuration.");
+            throw new InvalidOperationException($"The required configuration value '{ConfigurationKey}' is missing. Supply a Base64-encoded {KeySize}-byte encryption key through protected runtime configuration.");
 
         try
         {
@@ -47,7 +47,7 @@ public sealed class AiTranslationApiKeyProtector
         }
         catch (FormatException exception)
         {
-            throw new InvalidOperationException("The configuration value 'CheapskateAiTranslator:EncryptionKey' must be Base64 encoded.", exception);
+            throw new InvalidOperationException($"The configuration value '{ConfigurationKey}' must be Base64 encoded.", exception);
         }
 
         // The decoded key must be exactly 32 bytes (AES-256), so a wrong-length key fails here
@@ -127,7 +127,7 @@ public sealed class AiTranslationApiKeyProtector
         }
         catch (CryptographicException exception)
         {
-            throw new InvalidOperationException("Could not decrypt a saved AI provider API key. Verify that 'CheapskateAiTranslator:EncryptionKey' matches the key used to encrypt it, or re-enter the provider configuration.", exception);
+            throw new InvalidOperationException($"Could not decrypt a saved AI provider API key. Verify that '{ConfigurationKey}' matches the key used to encrypt it, or re-enter the provider configuration.", exception);
         }
         finally
         {
