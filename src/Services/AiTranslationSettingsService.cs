@@ -197,7 +197,7 @@ public sealed class AiTranslationSettingsService : IAiTranslationSettingsService
         var current = LoadSettings() ?? new AiTranslationSettingsRecord();
         var selected = configurations.FirstOrDefault(
             configuration => configuration.ProviderId == current.ProviderId);
-        var settings = default(AiTranslationProviderSettings);
+        AiTranslationProviderSettings? settings = null;
         var isConfigured = false;
         // ProviderSettings stays null and IsConfigured stays false when the selected provider has
         // no saved record or is no longer registered.
