@@ -50,7 +50,8 @@ namespace EPiServer
         ContentReference Save(IContent content, SaveAction action, AccessLevel access);
     }
 
-    public sealed class InMemoryContentRepository : IContentRepository, IContentVersionRepository
+    public sealed class InMemoryContentRepository(IHttpContextAccessor httpContextAccessor)
+        : IContentRepository, IContentVersionRepository
     {
         /// <summary>The rights of content that neither it nor an ancestor sets.</summary>
         private static readonly Dictionary<string, AccessLevel> SiteAccessRights = new()
@@ -178,7 +179,7 @@ namespace EPiServer
                 link = stored?.ParentLink ?? ContentReference.EmptyReference;
             }
 
-            var user = new HttpContextAccessor().HttpContext?.User ?? new ClaimsPrincipal();
+            var user = httpContextAccessor.HttpContext?.User ?? new ClaimsPrincipal();
             return (rights ?? SiteAccessRights).Any(right => user.IsInRole(right.Key) && right.Value.HasFlag(access));
         }
 
